@@ -12,15 +12,15 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Text;
-using ValneLio.Logging;
+using MobiSolutions.Logging;
 using NLog;
 using System.Security.Principal;
 using Microsoft.IdentityModel.Tokens;
 using System.IdentityModel.Tokens.Jwt;
 using Newtonsoft.Json.Linq;
-using ValneLio.Cloud.Api.MobiManagement;
+using MobiSolutions.Cloud.Api.MobiManagement;
 using System.Security.Claims;
-using Logger = ValneLio.Logging.Logger;
+using Logger = MobiSolutions.Logging.Logger;
 using LogLevel = NLog.LogLevel;
 
 namespace TELVANEX.Server

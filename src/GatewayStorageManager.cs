@@ -17,6 +17,7 @@ namespace TELVANEX.Server
         public OrganizationInfo MainOrganization { get; private set; }
         public Dictionary<Guid, string> PublicUrls { get; private set; }
         public string InstallationName { get; set; }
+        public string TableStorageUrl { get; set; }
 
         /// <summary>
         /// The main organization and a non-empty installation name are required; a null publicUrls
@@ -198,7 +199,7 @@ namespace TELVANEX.Server
             TableSharedKeyCredential sharedKeyCredentialTable = new TableSharedKeyCredential(organizationInfo.StorageAccount.Name, organizationInfo.StorageAccount.Key);
             // The service version is fixed, not left to the library default.
             TableClientOptions clientOptionsTable = new TableClientOptions(TableClientOptions.ServiceVersion.V2020_12_06);
-            var tableClientService = new TableServiceClient(new Uri("https://" + organizationInfo.StorageAccount.Name + ".table.core.windows.net/"), sharedKeyCredentialTable, clientOptionsTable);
+            var tableClientService = new TableServiceClient(new Uri(string.IsNullOrEmpty(TableStorageUrl) ? "https://" + organizationInfo.StorageAccount.Name + ".table.core.windows.net/" : string.Format(TableStorageUrl, organizationInfo.StorageAccount.Name)), sharedKeyCredentialTable, clientOptionsTable);
 
             tableClientService.CreateTableIfNotExists(TABLE_NAME);
             TableClient tableClient = tableClientService.GetTableClient(TABLE_NAME);

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
+using MobiManagement.DataModel;
 using MobiSolutions.Cloud.Api.MobiManagement;
 using MobiSolutions.Cloud.Api.Repository;
 using MobiSolutions.Core;
@@ -120,6 +121,8 @@ namespace TELVANEX.Server
                 MobiApiUrl = "https://api.vendor.example/api/";
                 MobiSignalRUrl = @"https://api.vendor.example/managementhub";
             }
+            IdentityServerUrl = GatewayServer.Instance.ServerStartupParameter?.IdentityServerUrl ?? IdentityServerUrl;
+            MobiApiUrl = GatewayServer.Instance.ServerStartupParameter?.MobiApiUrl ?? MobiApiUrl;
 
             StringBuilder sb = new StringBuilder();
             sb.Append("IdentityServerUrl: ");
@@ -356,6 +359,14 @@ namespace TELVANEX.Server
             {
                 Logger.Warn("Could not publish event, eventName: "+ eventName, ex, null, null, null, null, null, new StringBuilder(JsonConvert.SerializeObject(data)));
             }
+        }
+
+        /// <summary>
+        /// A client of the management API's data service, carrying the current token.
+        /// </summary>
+        public MobiManagementDataModel CreateDataServiceClient()
+        {
+            return new MobiManagementDataModel(new Uri(new Uri(MobiApiUrl), "mobimanagement/"), GetSecurityToken());
         }
 
         public HubConnection SignalRHubConnection { get; set; }

@@ -33,6 +33,13 @@ namespace TELVANEX.Server
         public bool FileService_EnableEvent_Deleted { get; set; } = false;
         public string Environment { get; set; }
         public bool PrintLegacyMode { get; set; } = false;
+        /// <summary>
+        /// Optional addresses of the identity server, the management API and the table storage
+        /// ("{0}" stands for the account name); null keeps the cloud's own.
+        /// </summary>
+        public string IdentityServerUrl { get; set; }
+        public string MobiApiUrl { get; set; }
+        public string TableStorageUrl { get; set; }
     }
 
     public class PrinterConfig

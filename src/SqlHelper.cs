@@ -1,5 +1,5 @@
 using DevExpress.Data.Filtering;
-using ValneLio.Logging;
+using MobiSolutions.Logging;
 using TELVANEX.Server.Services;
 using System;
 using System.Collections.Generic;

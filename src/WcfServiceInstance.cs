@@ -1,5 +1,4 @@
-using EN;
-using ValneLio.Cloud.Api.MobiManagement;
+using MobiSolutions.Cloud.Api.MobiManagement;
 using System;
 using System.ServiceModel.Description;
 
@@ -21,7 +20,7 @@ namespace TELVANEX.Server
         /// The assembly and type name strings are copied from the Type objects here, so they stay
         /// in step with ServiceType and ServiceContractType only if those are not reassigned later.
         /// </summary>
-        public WcfServiceInstance(ValneLio.Cloud.Api.MobiManagement.OrganizationInfo organization, string name, Type serviceType, Type contractType, string servicebusName, string servicebusIssuer, string servicebusKey, bool isSubOrganization, bool isRestService)
+        public WcfServiceInstance(MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo organization, string name, Type serviceType, Type contractType, string servicebusName, string servicebusIssuer, string servicebusKey, bool isSubOrganization, bool isRestService)
         {
             this.Organization = organization;
             this.Name = name;
@@ -41,7 +40,7 @@ namespace TELVANEX.Server
         /// <summary>
         /// Set only through the constructor. The parameterless constructor leaves it null.
         /// </summary>
-        public ValneLio.Cloud.Api.MobiManagement.OrganizationInfo Organization { get; private set; }
+        public MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo Organization { get; private set; }
 
         public Guid Id { get; set; }
         public string Name { get; set; }

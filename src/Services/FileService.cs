@@ -1,5 +1,4 @@
-using EN;
-using ValneLio.Logging;
+using MobiSolutions.Logging;
 using TELVANEX.Server;
 using Newtonsoft.Json;
 using NLog;
@@ -9,7 +8,7 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Text;
-using Logger = ValneLio.Logging.Logger;
+using Logger = MobiSolutions.Logging.Logger;
 
 namespace TELVANEX.Server.Services
 {

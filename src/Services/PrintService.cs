@@ -15,7 +15,7 @@ using System.ServiceModel.Web;
 using System.Threading.Tasks;
 using DevExpress.Pdf;
 using TELVANEX.Server.Properties;
-using MOBILIB.Shared;
+using Logger = MobiSolutions.Logging.Logger;
 using MobiSolutions.Logging;
 using NLog;
 

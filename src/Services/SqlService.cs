@@ -1,5 +1,4 @@
-using TELVANEX.Server.Utils.ConnectionStringFinder;
-using MobiCloudServices.Utils.Logging;
+using MobiSolutions.Logging;
 using MobiManagement.DataModel;
 using System;
 using System.Collections.Generic;
