@@ -1,5 +1,5 @@
 // Stand-in for the PDF processor of a commercial component library (not served by any registry):
-// creates and loads documents through PdfSharpCore, and prints through CUPS's lp. Printing is a
+// creates and loads documents through PdfSharpCore, and prints them, as loaded or as created, through CUPS's lp. Printing is a
 // device: PdfPrinterSettings.EnableLegacyPrinting has no CUPS counterpart, so it is taken and has
 // no effect.
 using PdfSharpCore.Drawing;
@@ -52,17 +52,19 @@ namespace DevExpress.Pdf
     }
 
     /// <summary>
-    /// Collects what is drawn, in points from the top left corner, until RenderNewPage puts it on a page.
+    /// Collects what is drawn, in units of 1/96 inch from the top left corner (font sizes in points),
+    /// until RenderNewPage puts it on a page.
     /// </summary>
     public class PdfGraphics : IDisposable
     {
+        private const double POINTS_PER_UNIT = 72.0 / 96.0;
         internal readonly List<Action<XGraphics>> Operations = new List<Action<XGraphics>>();
 
         public void DrawString(string text, Font font, SolidBrush brush, PointF location)
         {
             var style = (font.Bold ? XFontStyle.Bold : XFontStyle.Regular) | (font.Italic ? XFontStyle.Italic : XFontStyle.Regular);
             var color = XColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
-            Operations.Add(g => g.DrawString(text, new XFont(font.Name, font.SizeInPoints, style), new XSolidBrush(color), location.X, location.Y, XStringFormats.TopLeft));
+            Operations.Add(g => g.DrawString(text, new XFont(font.Name, font.SizeInPoints, style), new XSolidBrush(color), location.X * POINTS_PER_UNIT, location.Y * POINTS_PER_UNIT, XStringFormats.TopLeft));
         }
 
         public void DrawImage(byte[] imageData, PointF location)
@@ -70,7 +72,7 @@ namespace DevExpress.Pdf
             Operations.Add(g =>
             {
                 using (var image = XImage.FromStream(() => new MemoryStream(imageData)))
-                    g.DrawImage(image, location.X, location.Y);
+                    g.DrawImage(image, location.X * POINTS_PER_UNIT, location.Y * POINTS_PER_UNIT, image.PixelWidth * POINTS_PER_UNIT, image.PixelHeight * POINTS_PER_UNIT);
             });
         }
 
@@ -81,6 +83,7 @@ namespace DevExpress.Pdf
     {
         private PdfDocument document;
         private Stream outputStream;
+        private byte[] loadedBytes;
 
         public PdfDocument Document => document;
 
@@ -88,6 +91,7 @@ namespace DevExpress.Pdf
         {
             document = new PdfDocument();
             outputStream = stream;
+            loadedBytes = null;
         }
 
         public PdfGraphics CreateGraphics() => new PdfGraphics();
@@ -113,7 +117,12 @@ namespace DevExpress.Pdf
         /// </summary>
         public void LoadDocument(Stream stream)
         {
-            document = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
+            using (var copy = new MemoryStream())
+            {
+                stream.CopyTo(copy);
+                loadedBytes = copy.ToArray();
+            }
+            document = PdfReader.Open(new MemoryStream(loadedBytes), PdfDocumentOpenMode.Import);
             outputStream = null;
         }
 
@@ -126,9 +135,8 @@ namespace DevExpress.Pdf
             var file = Path.Combine(Path.GetTempPath(), "print_" + Guid.NewGuid().ToString("N") + ".pdf");
             try
             {
-                var output = new PdfDocument();
-                foreach (var page in document.Pages) output.AddPage(page);
-                output.Save(file);
+                if (loadedBytes != null) File.WriteAllBytes(file, loadedBytes);
+                else document.Save(file);
 
                 var arguments = new List<string>();
                 if (!string.IsNullOrEmpty(printerSettings.Settings.PrinterName)) arguments.Add("-d " + Quote(printerSettings.Settings.PrinterName));
