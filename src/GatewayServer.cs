@@ -25,6 +25,7 @@ namespace TELVANEX.Server
         {
             ServerStartupParameter = serverStartParameter ?? throw new ArgumentNullException(nameof(serverStartParameter));
             SecurityManager = new SecurityManager();
+            Logger.TableStorageUrl = serverStartParameter.TableStorageUrl;
             Instance = this;
         }
 
@@ -44,7 +45,6 @@ namespace TELVANEX.Server
         public void Start()
         {
             Logger.Info("Starting OnPremise Gateway Server " + APPLICATION_VERSION + ", Installation: " + InstallationName + ", Environment: " + ENVIRONMENT);
-            Logger.TableStorageUrl = ServerStartupParameter.TableStorageUrl;
             SecurityManager.Initialize();
 
             var mainOrganization = SecurityManager.MainOrganization ?? throw new ApplicationException("Main organization is not available");

@@ -420,7 +420,8 @@ namespace TELVANEX.Server.Services
 					}
 				});
 
-				task.TimeoutAfter(new TimeSpan(0, sqlTimeoutInMinutes, 30)).Start();
+				task.Start();
+				task.TimeoutAfter(new TimeSpan(0, sqlTimeoutInMinutes, 30));
 			}
 
 			return ret;
