@@ -4,7 +4,6 @@ using MobiSolutions.Logging;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using TELVANEX.Server.Services;
 using Logger = MobiSolutions.Logging.Logger;
@@ -20,6 +19,19 @@ namespace TELVANEX.Server
         public const string APPLICATION_VERSION = "1.0.0";
 
         public static GatewayServer Instance { get; private set; }
+
+        /// <summary>
+        /// The services each organization gets: SOAP, and REST where the contract's WebInvoke
+        /// attributes offer it.
+        /// </summary>
+        private static readonly (Type ServiceType, Type ContractType, bool IsRestService)[] SERVICES =
+        {
+            (typeof(FileService), typeof(IFileService), false),
+            (typeof(FileService), typeof(IFileService), true),
+            (typeof(PrintService), typeof(IPrintService), false),
+            (typeof(PrintService), typeof(IPrintService), true),
+            (typeof(SqlService), typeof(ISqlService), false)
+        };
 
         public GatewayServer(ServerStartParameter serverStartParameter)
         {
@@ -58,11 +70,10 @@ namespace TELVANEX.Server
             foreach (var organization in organizations)
             {
                 bool isSubOrganization = organization != mainOrganization;
-                ServiceInstances.Add(new WcfServiceInstance(organization, nameof(FileService), typeof(FileService), typeof(IFileService), organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, false));
-                ServiceInstances.Add(new WcfServiceInstance(organization, nameof(FileService), typeof(FileService), typeof(IFileService), organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, true));
-                ServiceInstances.Add(new WcfServiceInstance(organization, nameof(PrintService), typeof(PrintService), typeof(IPrintService), organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, false));
-                ServiceInstances.Add(new WcfServiceInstance(organization, nameof(PrintService), typeof(PrintService), typeof(IPrintService), organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, true));
-                ServiceInstances.Add(new WcfServiceInstance(organization, nameof(SqlService), typeof(SqlService), typeof(ISqlService), organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, false));
+                foreach (var (serviceType, contractType, isRestService) in SERVICES)
+                {
+                    ServiceInstances.Add(new WcfServiceInstance(organization, serviceType.Name, serviceType, contractType, organization.Servicebus?.Name, organization.Servicebus?.Issuer, organization.Servicebus?.Key, isSubOrganization, isRestService));
+                }
 
                 if (!string.IsNullOrEmpty(organization.Servicebus?.Name))
                 {
