@@ -675,9 +675,9 @@ namespace TELVANEX.Server
                 case "text":
                 case "ntext":
                 case "nchar":
-                case "uniqueidentifier":
-                case "guid":
                 case "xml": return string.Empty;
+                case "uniqueidentifier":
+                case "guid": return Guid.Empty;
                 case "char": return '\0';
                 case "blob":
                 case "sql_variant":
