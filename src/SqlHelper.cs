@@ -170,13 +170,13 @@ namespace TELVANEX.Server
                                                                 {
                                                                     columnName = allColumnField.Name.Substring(tablePrefix.Length);
                                                                     columnAlias = allColumnField.Name;
-                                                                    columnFullName = "[" + columnTable.Name + "].[" + columnName + "]";
+                                                                    columnFullName = "[" + queryTableName + "].[" + columnName + "]";
                                                                 }
                                                                 else
                                                                 {
                                                                     columnName = allColumnField.Name;
                                                                     columnAlias = columnName;
-                                                                    columnFullName = "[" + columnTable.Name + "].[" + columnName + "]";
+                                                                    columnFullName = "[" + queryTableName + "].[" + columnName + "]";
                                                                 }
 
                                                                 if (selectTableColumns[columnTable.Name].ContainsKey(columnAlias))
@@ -195,8 +195,8 @@ namespace TELVANEX.Server
                                                                 {
                                                                     if (sqlDataSchemas[columnTable.Name].DataSchemaColumns[dtRow.Name].IsSortableType())
                                                                     {
-                                                                        partitionByColumnList[columnTable.Name].Append(columnFullName);
-                                                                        partitionByColumnList[columnTable.Name].Append(",");
+                                                                        partitionByColumnList[queryTableName].Append(columnFullName);
+                                                                        partitionByColumnList[queryTableName].Append(",");
                                                                     }
                                                                 }
                                                                 hasQueryColumns = true;
@@ -480,7 +480,7 @@ namespace TELVANEX.Server
                                                 {
                                                     foreach (var atc in selectTableColumns)
                                                     {
-                                                        var keyTable = queryTableColumns[atc.Key].First().Value.TableName;
+                                                        var keyTable = query.Tables.Where(t => t.Name == atc.Key).Select(t => string.IsNullOrEmpty(t.Alias) ? t.Name : t.Alias).First();
                                                         var rowNum = (long)queryReader[keyTable + "_ROWNUM"];
                                                         if (rowNum == 1)
                                                         {
@@ -681,7 +681,7 @@ namespace TELVANEX.Server
                 case "char": return '\0';
                 case "blob":
                 case "sql_variant":
-                case "image": return (byte)0;
+                case "image": return new byte[0];
                 case "float":
                 case "real": return (float)0;
                 case "double": return (double)0;
@@ -777,11 +777,12 @@ namespace TELVANEX.Server
                                 List<SqlTableColumn> columns = ExtractSqlColumns(ce.Expression);
                                 foreach (var sqlCol in columns)
                                 {
-                                    if (!queryTableColumns.ContainsKey(sqlCol.TableName))
+                                    var tableName = selectQuery.Tables.Where(t => t.Alias == sqlCol.TableName).FirstOrDefault()?.Name ?? sqlCol.TableName;
+                                    if (!queryTableColumns.ContainsKey(tableName))
                                     {
-                                        queryTableColumns.Add(sqlCol.TableName, new Dictionary<string, SqlTableColumn>());
+                                        queryTableColumns.Add(tableName, new Dictionary<string, SqlTableColumn>());
                                     }
-                                    var tableColumns = queryTableColumns[sqlCol.TableName];
+                                    var tableColumns = queryTableColumns[tableName];
                                     if (!tableColumns.ContainsKey(sqlCol.Name))
                                     {
                                         tableColumns.Add(sqlCol.Name, sqlCol);
@@ -1156,7 +1157,7 @@ namespace TELVANEX.Server
 
         private static string SqlRegexReplaceSqlFilterParms(string filterString, string parameterName, string parameterValue, string parameterType)
         {
-            string pattern = @"\?(" + parameterName + ")";
+            string pattern = @"\?(" + parameterName + @")\b";
 
             string replacement = parameterValue;
             if (parameterType == typeof(string).FullName || parameterType == typeof(DateTime).FullName || parameterType == typeof(char).FullName || parameterType == typeof(Guid).FullName)
@@ -1170,7 +1171,7 @@ namespace TELVANEX.Server
 
         private static string SqlRegexRemoveSqlFilterParms(string filterString, string parameterName)
         {
-            string pattern1 = @"(\[(\w*)\.(\w*)\] ([=><]|(?i)In)? [\(]?\?(" + parameterName + @")[\)]?)";
+            string pattern1 = @"(\[(\w*)\.(\w*)\] (<=|>=|<>|[=><]|(?i)In)? [\(]?\?(" + parameterName + @")[\)]?)";
             string replacement = @"";
 
             string result = Regex.Replace(filterString, pattern1, replacement);

@@ -172,6 +172,41 @@ namespace TELVANEX.Server.Tests
         }
 
         [Fact]
+        public void GetReportDataSet_ExportsAliasedTables_ParametersThatShareAPrefix_AndNullImages()
+        {
+            var orders = new SqlQuery
+            {
+                Name = "AliasedOrders",
+                Type = "SelectQuery",
+                Tables = new List<SqlTable> { new SqlTable { Name = "Orders", Alias = "o" }, new SqlTable { Name = "Customers", Alias = "c" } },
+                Columns = new List<SqlTableColumn> { Column("o", "OrderId"), Column("o", "Amount") },
+                ColumnExpressions = new List<SqlColumnExpression> { new SqlColumnExpression { Alias = "Gross", QueryName = "AliasedOrders", Expression = "[o.Amount] * 1.25" } },
+                TableRelations = new List<SqlTableRelation> { new SqlTableRelation { Type = "Inner", Parent = "o", Nested = "c", KeyColumns = new List<SqlTableRelationKeyColumn> { new SqlTableRelationKeyColumn { Parent = "CustomerId", Nested = "Id" } } } },
+                Filter = "[o.Quantity] <= ?maxQuantity And [o.Amount] >= ?min And [o.Amount] <= ?minPlus",
+                Parameters = new List<SqlQueryParameter>
+                {
+                    new SqlQueryParameter { Name = "maxQuantity", Type = "DevExpress.DataAccess.Expression" },
+                    new SqlQueryParameter { Name = "min", Type = "System.Decimal", Value = "90" },
+                    new SqlQueryParameter { Name = "minPlus", Type = "System.Decimal", Value = "1300" }
+                }
+            };
+            var customers = new SqlQuery { Name = "AliasedCustomers", Type = "SelectQuery", Tables = new List<SqlTable> { new SqlTable { Name = "Customers", Alias = "c" } }, Columns = new List<SqlTableColumn> { new SqlTableColumn { TableName = "c", AllColumns = true } } };
+            var dataSource = DataSource();
+            dataSource.Queries = new List<SqlQuery> { orders, customers };
+            dataSource.DataSet.Views = new List<DataSetViewInfo>
+            {
+                new DataSetViewInfo { Name = "AliasedOrders", Fields = new[] { "OrderId", "Amount", "Gross" }.Select(f => new DataSetFieldInfo { Name = f }).ToList() },
+                new DataSetViewInfo { Name = "AliasedCustomers", Fields = new[] { "Id", "Name", "City", "IsActive", "CreditLimit", "Level", "CustomerKey", "Logo" }.Select(f => new DataSetFieldInfo { Name = f }).ToList() }
+            };
+
+            var sqlite = CompressionUtil.Decompress(service.GetReportDataSet_Compressed(dataSource).CompressedDataSet);
+            Assert.Equal(new[] { "OrderId=100|Amount=1200|CustomerId=1", "OrderId=102|Amount=640|CustomerId=2", "OrderId=103|Amount=99.99|CustomerId=3" },
+                Rows(sqlite, "SELECT OrderId, Amount, CustomerId FROM Orders ORDER BY OrderId"));
+            Assert.Equal(new[] { "Id=1|Name=Alpha Trading|Logo=89504E47", "Id=2|Name=Beta Foods|Logo=", "Id=3|Name=Gamma Tools|Logo=", "Id=4|Name=Delta's Design|Logo=FFD8" },
+                Rows(sqlite, "SELECT Id, Name, hex(Logo) AS Logo FROM Customers ORDER BY Id"));
+        }
+
+        [Fact]
         public void Export_Fails_ForAnUnknownTableOrColumn_OrABadFilter()
         {
             Assert.ThrowsAny<Exception>(() => service.GetReportDataSet_Compressed(DataSource(ordersTable: "NoSuchTable")));
