@@ -19,5 +19,4 @@ mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 14330 run/sqlserver >run/sqls
 pids="$pids $!"
 trap 'kill $pids 2>/dev/null || true' EXIT
 sleep 2
-echo "Management API stand-in: run/management-api.log (events: GET http://127.0.0.1:5080/api/ApplicationDetails/Events with a token)"
 mono src/bin/Debug/net48/TELVANEX.Server.exe "$parameters"

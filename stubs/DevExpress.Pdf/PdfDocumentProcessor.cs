@@ -16,7 +16,7 @@ using System.Linq;
 
 namespace DevExpress.Pdf
 {
-    public enum PdfCompatibility { Pdf, PdfA1b, PdfA2b, PdfA3b }
+    public enum PdfCompatibility { Pdf }
     public enum PdfPrintPageOrientation { Auto, Portrait, Landscape }
     public enum PdfPrintScaleMode { Fit, ActualSize, CustomScale }
 
@@ -35,7 +35,6 @@ namespace DevExpress.Pdf
     public class PdfPaperSize
     {
         public static readonly PdfPaperSize Letter = new PdfPaperSize(612, 792);
-        public static readonly PdfPaperSize A4 = new PdfPaperSize(595, 842);
         public PdfPaperSize(double width, double height) { Width = width; Height = height; }
         public double Width { get; }
         public double Height { get; }
@@ -84,8 +83,6 @@ namespace DevExpress.Pdf
         private PdfDocument document;
         private Stream outputStream;
         private byte[] loadedBytes;
-
-        public PdfDocument Document => document;
 
         public void CreateEmptyDocument(Stream stream, PdfSaveOptions saveOptions, PdfCreationOptions creationOptions)
         {

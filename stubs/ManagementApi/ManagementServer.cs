@@ -31,11 +31,9 @@ namespace ManagementApi
         private readonly object sync = new object();
 
         public List<JObject> Events { get; } = new List<JObject>();
-        public string Prefix { get; }
 
         public ManagementServer(string prefix, string dataFile, X509Certificate2 endpointCertificate)
         {
-            Prefix = prefix;
             this.endpointCertificate = endpointCertificate;
             data = JObject.Parse(File.ReadAllText(dataFile));
             if (data["ApplicationDefinitions"] == null) data["ApplicationDefinitions"] = new JArray();
@@ -103,17 +101,16 @@ namespace ManagementApi
         }
 
         /// <summary>
-        /// The client assertion must be signed by the certificate in its x5c header, an unexpired
-        /// certificate whose CN and OU are an organization's name and id.
+        /// The client assertion must be signed by the certificate in its x5c header, a certificate
+        /// whose CN and OU are an organization's name and id.
         /// </summary>
         private object IssueToken(System.Collections.Specialized.NameValueCollection form)
         {
             if (form["grant_type"] != "certificate") throw new UnauthorizedAccessException("unsupported grant_type");
             var handler = new JwtSecurityTokenHandler();
             var assertion = handler.ReadJwtToken(form["client_assertion"] ?? throw new UnauthorizedAccessException("client_assertion missing"));
-            var x5c = (assertion.Header["x5c"] as IEnumerable<object>)?.FirstOrDefault()?.ToString() ?? (assertion.Header["x5c"] as JArray)?.First?.ToString();
+            var x5c = (assertion.Header["x5c"] as IEnumerable<object>)?.FirstOrDefault()?.ToString();
             var certificate = new X509Certificate2(Convert.FromBase64String(x5c ?? throw new UnauthorizedAccessException("x5c missing")));
-            if (certificate.NotAfter <= DateTime.Now || certificate.NotBefore > DateTime.Now) throw new UnauthorizedAccessException("certificate expired");
             try
             {
                 handler.ValidateToken(form["client_assertion"], new TokenValidationParameters
@@ -140,7 +137,6 @@ namespace ManagementApi
                 new Claim("partyid", (string)organization["OrganizationId"]),
                 new Claim("partyname", name),
                 new Claim("name", form["application"] ?? ""),
-                new Claim("device", form["device"] ?? ""),
                 new Claim("role", "ORGADMIN")
             }, now, now.AddMinutes(lifetimeMinutes), new X509SigningCredentials(endpointCertificate));
             return new { access_token = handler.WriteToken(token), expires_in = lifetimeMinutes * 60, token_type = "Bearer" };
@@ -188,10 +184,6 @@ namespace ManagementApi
                 Events.Add(recorded);
                 Console.WriteLine("Event recorded: " + recorded.ToString(Formatting.None));
                 return null;
-            }
-            if (method == "GET" && path.EndsWith("/ApplicationDetails/Events"))
-            {
-                return Events;
             }
             if (method == "GET" && path.EndsWith("/mobimanagement/Dashboards"))
             {

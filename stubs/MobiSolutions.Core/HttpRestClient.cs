@@ -14,17 +14,15 @@ namespace MobiSolutions.Core
         private readonly HttpClient httpClient;
 
         /// <summary>
-        /// Each header is sent with every request; "Authorization_Bearer" is sent as a bearer token.
+        /// "Authorization_Bearer" is sent as a bearer token with every request.
         /// </summary>
         public HttpRestClient(string baseAddress, List<KeyValuePair<string, string>> headers)
         {
             httpClient = new HttpClient { BaseAddress = new Uri(baseAddress) };
-            foreach (var header in headers ?? new List<KeyValuePair<string, string>>())
+            foreach (var header in headers)
             {
                 if (header.Key == "Authorization_Bearer")
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", header.Value);
-                else
-                    httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
             }
         }
 

@@ -14,21 +14,15 @@ namespace MobiSolutions.Core
     public class TokenResponse
     {
         public string access_token { get; set; }
-        public int expires_in { get; set; }
-        public string token_type { get; set; }
     }
 
     public class TokenClient
     {
         public string Address { get; }
-        public string ClientId { get; }
-        public string ClientSecret { get; }
 
         public TokenClient(string address, string clientId, string clientSecret)
         {
             Address = address;
-            ClientId = clientId;
-            ClientSecret = clientSecret;
         }
 
         public async Task<TokenResponse> GetTokenAsync(X509Certificate2 certificate, string userName, string password, string grantType, string scope, string application, string device)
@@ -40,10 +34,6 @@ namespace MobiSolutions.Core
                 ["application"] = application,
                 ["device"] = device
             };
-            if (!string.IsNullOrEmpty(ClientId)) form["client_id"] = ClientId;
-            if (!string.IsNullOrEmpty(ClientSecret)) form["client_secret"] = ClientSecret;
-            if (!string.IsNullOrEmpty(userName)) form["username"] = userName;
-            if (!string.IsNullOrEmpty(password)) form["password"] = password;
             if (certificate != null) form["client_assertion"] = CreateClientAssertion(certificate);
 
             using (var httpClient = new HttpClient())

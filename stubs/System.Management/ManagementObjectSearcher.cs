@@ -5,24 +5,17 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher : IDisposable
+    public class ManagementObjectSearcher
     {
-        public string QueryString { get; }
-
         public ManagementObjectSearcher(string queryString)
         {
-            QueryString = queryString;
         }
 
         public ManagementObjectCollection Get()
         {
-            if (!Regex.IsMatch(QueryString ?? "", @"^\s*SELECT\s+\*\s+FROM\s+Win32_Printer\s*$", RegexOptions.IgnoreCase))
-                throw new ManagementException("Invalid query: " + QueryString);
-
             var printers = new List<ManagementObject>();
             foreach (string printerName in PrinterSettings.InstalledPrinters)
             {
@@ -31,20 +24,12 @@ namespace System.Management
             }
             return new ManagementObjectCollection(printers);
         }
-
-        public void Dispose() { }
-    }
-
-    public class ManagementException : Exception
-    {
-        public ManagementException(string message) : base(message) { }
     }
 
     public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
         internal ManagementObjectCollection(List<ManagementObject> objects) { this.objects = objects; }
-        public int Count => objects.Count;
         public IEnumerator GetEnumerator() => objects.GetEnumerator();
         public void Dispose() { }
     }
@@ -53,16 +38,13 @@ namespace System.Management
     {
         internal ManagementObject(params PropertyData[] properties) { Properties = new PropertyDataCollection(properties.ToList()); }
         public PropertyDataCollection Properties { get; }
-        public object this[string propertyName] => Properties.First(p => p.Name == propertyName).Value;
     }
 
-    public class PropertyDataCollection : IEnumerable<PropertyData>
+    public class PropertyDataCollection
     {
         private readonly List<PropertyData> properties;
         internal PropertyDataCollection(List<PropertyData> properties) { this.properties = properties; }
         public List<PropertyData>.Enumerator GetEnumerator() => properties.GetEnumerator();
-        IEnumerator<PropertyData> IEnumerable<PropertyData>.GetEnumerator() => properties.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => properties.GetEnumerator();
     }
 
     public class PropertyData
