@@ -347,6 +347,7 @@ namespace TELVANEX.Server
         {
             if (disposing)
             {
+                Close();
             }
         }
 

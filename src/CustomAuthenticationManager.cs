@@ -265,7 +265,7 @@ namespace TELVANEX.Server
                 var validationParameters = new TokenValidationParameters
                 {
                     ValidateLifetime = true,
-                    ValidateAudience = false,
+                    ValidateAudience = true,
                     ValidAudiences = Valid_TokenAudiences,
                     ValidateIssuer = true,
                     ValidIssuer = TokenIssuer,

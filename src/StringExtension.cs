@@ -13,9 +13,9 @@ namespace TELVANEX.Server
             int i = -1;
             if (accountNumber?.Length > 0)
             {
-                // A failed parse sets i to 0, so a non-digit first character would land in the
-                // master branch; the parse result is not checked.
-                int.TryParse(accountNumber[0].ToString(), out i);
+                // A failed parse sets i to 0, so it is set back to -1: a non-digit first
+                // character gives an empty string, not the master branch.
+                if (!int.TryParse(accountNumber[0].ToString(), out i)) i = -1;
             }
             if (i > 0)
             {

@@ -40,5 +40,17 @@ namespace TELVANEX.Server.Tests
                 Assert.Empty(Table(GatewayStorageManager.TABLE_NAME).Query<GatewayInfoEntity>(e => e.RowKey == rowKey).ToList());
             }
         }
+
+        [Fact]
+        public void DisposingAHost_ClosesIt()
+        {
+            using (var gateway = new TestGateway())
+            {
+                var instance = new WcfServiceInstance(new MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo { OrganizationId = Guid.NewGuid(), Name = "Org" }, "FileService", typeof(Services.FileService), typeof(Services.IFileService), null, null, null, false, false);
+                var host = new CloudWcfServiceHost(gateway.Server.SecurityManager, instance, typeof(Services.FileService));
+                using (host) { }
+                Assert.Equal(System.ServiceModel.CommunicationState.Closed, host.State);
+            }
+        }
     }
 }
