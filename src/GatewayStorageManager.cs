@@ -168,8 +168,8 @@ namespace TELVANEX.Server
         }
 
         /// <summary>
-        /// Any read failure, including a missing row, yields null, so callers treat errors as "not
-        /// yet recorded".
+        /// A missing row yields null, so callers treat it as "not yet recorded"; any other read
+        /// failure is thrown.
         /// </summary>
         public GatewayInfoEntity GetGatewayInfo(OrganizationInfo organizationInfo, TableClient tableClient)
         {
@@ -181,7 +181,7 @@ namespace TELVANEX.Server
             {
                 entity = tableClient.GetEntity<GatewayInfoEntity>(partitionKey, rowKey)?.Value;
             }
-            catch { }
+            catch (RequestFailedException ex) when (ex.Status == 404) { }
 
             return entity;
         }

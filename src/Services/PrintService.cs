@@ -54,9 +54,9 @@ namespace TELVANEX.Server.Services
                 // Selecting every column returns all printer properties, though only Name and
                 // Default are read.
                 var scope = @"SELECT * FROM Win32_Printer"; //NOTE: Can be filtered
-                var searcher = new ManagementObjectSearcher(scope);
+                using var searcher = new ManagementObjectSearcher(scope);
 
-                var results = searcher.Get();
+                using var results = searcher.Get();
 
                 foreach (ManagementObject printer in results)
                 {
@@ -84,8 +84,8 @@ namespace TELVANEX.Server.Services
                         }
                     }
                     result.Printers.Add(namevalue);
+                    printer.Dispose();
                 }
-                results.Dispose();
             }
             catch (Exception ex)
             {
@@ -142,7 +142,7 @@ namespace TELVANEX.Server.Services
         /// </summary>
         public void PrintPdfDocument(string printerName, byte[] pdfBytes, int copies, int[] pageNumbers, PageOrientation pageOrientation, PrintScaleMode printScaleMode, float? scale, bool? testPrint = false)
         {
-            var pdfProcessor = new PdfDocumentProcessor();
+            using var pdfProcessor = new PdfDocumentProcessor();
 
             if (testPrint == true)
             {

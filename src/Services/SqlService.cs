@@ -37,20 +37,25 @@ namespace TELVANEX.Server.Services
 
 			var dataSetsList = new List<DashboardDataSetResult>();
 			var sqliteDbDirectory = GetSqliteDbDirectory(Guid.NewGuid().ToString(), "Dashboards");
-			foreach (var datasourceInfo in datasourceInfos)
-			{
-				DashboardDataSetResult result = ExportDashboardSqliteData(maxRecords, sqlTimeoutInMinutes, sqliteDbDirectory, datasourceInfo, createIndexes);
-				dataSetsList.Add(result);
-			}
-
-			//Delete the database after the end of the operation.
 			try
 			{
-				sqliteDbDirectory.Delete(recursive: true);
+				foreach (var datasourceInfo in datasourceInfos)
+				{
+					DashboardDataSetResult result = ExportDashboardSqliteData(maxRecords, sqlTimeoutInMinutes, sqliteDbDirectory, datasourceInfo, createIndexes);
+					dataSetsList.Add(result);
+				}
 			}
-			catch (Exception ex)
+			finally
 			{
-				Logger.Error(ex.Message, ex);
+				//Delete the database after the end of the operation.
+				try
+				{
+					sqliteDbDirectory.Delete(recursive: true);
+				}
+				catch (Exception ex)
+				{
+					Logger.Error(ex.Message, ex);
+				}
 			}
 
 			return dataSetsList;
@@ -90,7 +95,7 @@ namespace TELVANEX.Server.Services
 				OnDashboardStart(dashboardName, dtBeforeRun);
 
 				//Create a temporary directory to prepare the dashboard databases
-				var sqliteTempDbDirectory = GetSqliteDbDirectory($"{dashboardName}_TEMP", "Dashboards");
+				var sqliteTempDbDirectory = GetSqliteDbDirectory($"{dashboardName}_TEMP_{Guid.NewGuid()}", "Dashboards");
 				var sqliteDbDirectory = GetSqliteDbDirectory(dashboardName, "Dashboards");
 
 				var results = new List<DashboardDataSetResult>();
@@ -98,6 +103,7 @@ namespace TELVANEX.Server.Services
 				{
 					DashboardDataSetResult result = ExportDashboardSqliteData(maxRecords, sqlTimeoutInMinutes, sqliteTempDbDirectory, datasourceInfo, createIndexes);
 					results.Add(result);
+					cancellationTokenSource.Token.ThrowIfCancellationRequested();
 				}
 
 				//Move the files to the Dataset directory after the operation success only!
@@ -113,8 +119,10 @@ namespace TELVANEX.Server.Services
 					catch (Exception ex)
 					{
 						Logger.Error(ex.Message, ex);
+						throw;
 					}
 				}
+				sqliteTempDbDirectory.Delete(recursive: true);
 			};
 
 			var baseTask = Task.Run(action, cancellationTokenSource.Token);
@@ -354,17 +362,21 @@ namespace TELVANEX.Server.Services
 			if (dataSourceInfo != null)
 			{
 				var sqliteDbDirectory = GetSqliteDbDirectory(Guid.NewGuid().ToString(), "Reports");
-
-				ret = ExportReportSqliteData(maxRecords, sqlTimeoutInMinutes, sqliteDbDirectory, dataSourceInfo, createIndexes);
-
-				//Delete the database after the end of the operation.
 				try
 				{
-					sqliteDbDirectory.Delete(recursive: true);
+					ret = ExportReportSqliteData(maxRecords, sqlTimeoutInMinutes, sqliteDbDirectory, dataSourceInfo, createIndexes);
 				}
-				catch (Exception ex)
+				finally
 				{
-					Logger.Error(ex.Message, ex);
+					//Delete the database after the end of the operation.
+					try
+					{
+						sqliteDbDirectory.Delete(recursive: true);
+					}
+					catch (Exception ex)
+					{
+						Logger.Error(ex.Message, ex);
+					}
 				}
 			}
 			return ret;
@@ -393,7 +405,7 @@ namespace TELVANEX.Server.Services
 				Task task = new Task(() =>
 				{
 					//Create a temporary directory to prepare the report databases
-					var sqliteTempDbDirectory = GetSqliteDbDirectory($"{reportName}_TEMP", "Reports");
+					var sqliteTempDbDirectory = GetSqliteDbDirectory($"{reportName}_TEMP_{Guid.NewGuid()}", "Reports");
 					var sqliteDbDirectory = GetSqliteDbDirectory(reportName, "Reports");
 
 					var results = new List<ReportDataSetResult>();
@@ -418,6 +430,7 @@ namespace TELVANEX.Server.Services
 							Logger.Error(ex.Message, ex);
 						}
 					}
+					sqliteTempDbDirectory.Delete(recursive: true);
 				});
 
 				task.Start();

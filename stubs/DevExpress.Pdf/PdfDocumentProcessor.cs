@@ -78,7 +78,7 @@ namespace DevExpress.Pdf
         public void Dispose() { }
     }
 
-    public class PdfDocumentProcessor
+    public class PdfDocumentProcessor : IDisposable
     {
         private PdfDocument document;
         private Stream outputStream;
@@ -162,5 +162,11 @@ namespace DevExpress.Pdf
         }
 
         private static string Quote(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
+
+        public void Dispose()
+        {
+            document?.Dispose();
+            document = null;
+        }
     }
 }

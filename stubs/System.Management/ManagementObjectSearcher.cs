@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string queryString)
         {
@@ -24,6 +24,8 @@ namespace System.Management
             }
             return new ManagementObjectCollection(printers);
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectCollection : IEnumerable, IDisposable
@@ -34,10 +36,11 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         internal ManagementObject(params PropertyData[] properties) { Properties = new PropertyDataCollection(properties.ToList()); }
         public PropertyDataCollection Properties { get; }
+        public void Dispose() { }
     }
 
     public class PropertyDataCollection
