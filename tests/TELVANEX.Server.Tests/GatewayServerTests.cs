@@ -46,8 +46,7 @@ namespace TELVANEX.Server.Tests
         {
             using (var gateway = new TestGateway())
             {
-                var instance = new WcfServiceInstance(new MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo { OrganizationId = Guid.NewGuid(), Name = "Org" }, "FileService", typeof(Services.FileService), typeof(Services.IFileService), null, null, null, false, false);
-                var host = new CloudWcfServiceHost(gateway.Server.SecurityManager, instance, typeof(Services.FileService));
+                var host = gateway.CreateHost(typeof(Services.FileService), typeof(Services.IFileService));
                 using (host) { }
                 Assert.Equal(System.ServiceModel.CommunicationState.Closed, host.State);
             }

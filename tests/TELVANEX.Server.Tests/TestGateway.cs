@@ -34,9 +34,13 @@ namespace TELVANEX.Server.Tests
         /// </summary>
         public T CreateService<T>(Type contractType)
         {
-            var instance = new WcfServiceInstance(new MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo { OrganizationId = Guid.NewGuid(), Name = "Org" }, typeof(T).Name, typeof(T), contractType, null, null, null, false, false);
-            var host = new CloudWcfServiceHost(Server.SecurityManager, instance, typeof(T));
-            return (T)new CloudWcfServiceHost.MobiAdminServiceInstanceProvider(host).GetInstance(null);
+            return (T)new CloudWcfServiceHost.MobiAdminServiceInstanceProvider(CreateHost(typeof(T), contractType)).GetInstance(null);
+        }
+
+        public CloudWcfServiceHost CreateHost(Type serviceType, Type contractType)
+        {
+            var instance = new WcfServiceInstance(new MobiSolutions.Cloud.Api.MobiManagement.OrganizationInfo { OrganizationId = Guid.NewGuid(), Name = "Org" }, serviceType.Name, serviceType, contractType, null, null, null, false, false);
+            return new CloudWcfServiceHost(Server.SecurityManager, instance, serviceType);
         }
 
         public void Dispose()
