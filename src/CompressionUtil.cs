@@ -64,9 +64,13 @@ namespace TELVANEX.Server
             using (FileStream originalStream = sourceFileInfo.OpenRead())
             {
                 // Strips only the last extension: "a.txt.zip" gives "a.txt"; a name with no
-                // extension keeps its full name and could target the source file itself.
-                var filename = sourceFileInfo.Name.Remove(sourceFileInfo.Name.Length - sourceFileInfo.Extension.Length);
+                // extension keeps its full name, with ".out" added where that is the source file itself.
+                var filename = sourceFileInfo.Name.Substring(0, sourceFileInfo.Name.Length - sourceFileInfo.Extension.Length);
                 outputFilePath = Path.Combine(targetFolder.FullName, filename);
+                if (string.Equals(outputFilePath, sourceFileInfo.FullName, StringComparison.OrdinalIgnoreCase))
+                {
+                    outputFilePath += ".out";
+                }
 
                 // An existing file at the output path is overwritten.
                 using (FileStream decompressedStream = File.Create(outputFilePath))
