@@ -108,7 +108,10 @@ namespace TELVANEX.Server
                         allowOperation = true;
                     }
 
-                    OperationContext.Current.ServiceSecurityContext.AuthorizationContext.Properties["Principal"] = principal;
+                    if (OperationContext.Current.ServiceSecurityContext?.AuthorizationContext?.Properties != null)
+                    {
+                        OperationContext.Current.ServiceSecurityContext.AuthorizationContext.Properties["Principal"] = principal;
+                    }
                 }
                 catch (Exception exception)
                 {
