@@ -218,7 +218,6 @@ namespace TELVANEX.Server
                 //Increase max received message size (For ObjectGraphs it works like "count"
                 foreach (OperationDescription operationDescription in serviceEndpoint.Contract.Operations)
                 {
-                    int reservedBytes = CloudWcfServiceHost.MegabyteToBytes(100);
                     // MaxItemsInObjectGraph counts objects, not bytes. Reusing the byte limit
                     // (int.MaxValue) lifts the count limit. Every operation must carry
                     // DataContractSerializerOperationBehavior, because Find returns null
@@ -283,7 +282,7 @@ namespace TELVANEX.Server
                 // In buffered transfer WCF requires MaxBufferSize to equal MaxReceivedMessageSize.
                 // Both are int.MaxValue, so messages up to about 2 GB are accepted.
                 b.MaxBufferSize = int.MaxValue;
-                b.MaxReceivedMessageSize = (long)2147483647;
+                b.MaxReceivedMessageSize = int.MaxValue;
                 // Fresh quotas with every limit at int.MaxValue lift the XML reader limits on
                 // depth, string length and array length.
                 b.ReaderQuotas = new XmlDictionaryReaderQuotas();
@@ -305,9 +304,9 @@ namespace TELVANEX.Server
                 b.CloseTimeout = TimeSpan.FromMinutes(30.0);
 
 
-                b.MaxBufferSize = 2147483647;
-                b.MaxBufferPoolSize = 2147483647;
-                b.MaxReceivedMessageSize = 2147483647;
+                b.MaxBufferSize = int.MaxValue;
+                b.MaxBufferPoolSize = int.MaxValue;
+                b.MaxReceivedMessageSize = int.MaxValue;
                 b.ReaderQuotas = new XmlDictionaryReaderQuotas();
                 b.ReaderQuotas.MaxArrayLength = int.MaxValue;
                 b.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
