@@ -203,7 +203,7 @@ namespace TELVANEX.Server.Services
 				dashboard.GW_BeforeRun = dtBeforeRun;
 				dashboard.GW_AfterRun = dtAfterRun;
 				dashboard.GW_InstanceName = GatewayServer.Instance.ServerStartupParameter?.InstallationName;
-				dashboard.GW_RunStatusEnum = 2;
+				dashboard.GW_RunStatusEnum = (int)GatewayRunStatus.Error;
 				dashboard.GW_Text = sb.ToString();				
 				dataModel.UpdateObject(dashboard);
 				dataModel.SaveChanges();
@@ -234,7 +234,7 @@ namespace TELVANEX.Server.Services
 				dashboard.GW_BeforeRun = dtBeforeRun;
 				dashboard.GW_AfterRun = dtAfterRun;
 				dashboard.GW_InstanceName = GatewayServer.Instance.ServerStartupParameter?.InstallationName;
-				dashboard.GW_RunStatusEnum = 3;
+				dashboard.GW_RunStatusEnum = (int)GatewayRunStatus.TimeoutError;
 				dashboard.GW_Text = sb.ToString();
 				dataModel.UpdateObject(dashboard);
 				dataModel.SaveChanges();
@@ -253,7 +253,7 @@ namespace TELVANEX.Server.Services
 				dashboard.GW_BeforeRun = dtBeforeRun;
 				dashboard.GW_AfterRun = dtAfterRun;
 				dashboard.GW_InstanceName = GatewayServer.Instance.ServerStartupParameter?.InstallationName;
-				dashboard.GW_RunStatusEnum = 1;
+				dashboard.GW_RunStatusEnum = (int)GatewayRunStatus.Completed;
 				dashboard.GW_Text = "Dashboard data is ready";
 				dashboard.GW_LastCompletedTime = dtAfterRun;
 				dataModel.UpdateObject(dashboard);
@@ -337,8 +337,7 @@ namespace TELVANEX.Server.Services
 				var sqlitePath = GetPathInsideDirectory(sqliteDbDirectory.FullName, ret.DatabaseName);
 				SqlHelper.ExportToSqlite(connectionString, dataSourceInfo, sqlitePath, maxRecords, sqlTimeoutInMinutes, createIndexes);
 
-				byte[] compressedValue = CompressionUtil.Compress(File.ReadAllBytes(sqlitePath));
-				ret.CompressedDataSet = compressedValue;
+				ret.CompressedDataSet = CompressionUtil.Compress(File.ReadAllBytes(sqlitePath));
 
 			}
 			return ret;
@@ -517,8 +516,7 @@ namespace TELVANEX.Server.Services
 				var sqlitePath = GetPathInsideDirectory(sqliteDbDirectory.FullName, ret.DatabaseName);
 				SqlHelper.ExportToSqlite(connectionString, dataSourceInfo, sqlitePath, maxRecords, sqlTimeoutInMinutes, createIndexes);
 
-				byte[] compressedValue = CompressionUtil.Compress(File.ReadAllBytes(sqlitePath));
-				ret.CompressedDataSet = compressedValue;
+				ret.CompressedDataSet = CompressionUtil.Compress(File.ReadAllBytes(sqlitePath));
 
 			}
 			return ret;
