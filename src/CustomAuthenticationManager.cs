@@ -115,7 +115,6 @@ namespace TELVANEX.Server
                 }
                 catch (Exception exception)
                 {
-                    var userContext = principal.GetUserContextInfo();
                     Logger.Log(GatewayServer.Instance.CreateMobiLogEventInfo(LogLevel.Error, exception.Message, null, null, null, null, "Authenticate", "Authenticate", "Authenticate", "Authenticate", null, null, null, exception, TokenForLog(bearerToken), null, null, null, null));
                     Logger.Flush();
                 }
@@ -123,7 +122,6 @@ namespace TELVANEX.Server
 
             if (!allowOperation)
             {
-                var userContext = principal.GetUserContextInfo();
                 Logger.Log(GatewayServer.Instance.CreateMobiLogEventInfo(LogLevel.Error, "Access denied", null, null, null, null, "Authenticate", "Authenticate", "Authenticate", "Authenticate", null, null, null, null, TokenForLog(bearerToken), null, null, null, null));
                 throw new WebFaultException(HttpStatusCode.Forbidden);
             }

@@ -25,7 +25,6 @@ namespace TELVANEX.Server
         public object AfterReceiveRequest(ref System.ServiceModel.Channels.Message request, System.ServiceModel.IClientChannel channel, System.ServiceModel.InstanceContext instanceContext)
         {
             string logGuid = Guid.NewGuid().ToString();
-            string logAction = request.GetAction();
 
             if (GatewayServer.Instance.ShouldLogRawMessages)
             {
@@ -78,7 +77,6 @@ namespace TELVANEX.Server
         public void BeforeSendReply(ref System.ServiceModel.Channels.Message reply, object correlationState)
         {
             string logGuid = Guid.NewGuid().ToString();
-            string logAction = reply.GetAction();
 
             if (GatewayServer.Instance.ShouldLogRawMessages)
             {

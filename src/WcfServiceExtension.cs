@@ -271,8 +271,6 @@ namespace TELVANEX.Server
             if (properties.ContainsKey(RemoteEndpointMessageProperty.Name))
             {
                 RemoteEndpointMessageProperty endpointProperty = properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-                string scope = string.Empty;
-
                 if (properties?.ContainsKey(HttpRequestMessageProperty.Name) ?? false)
                 {
                     // this is a web hosted request.

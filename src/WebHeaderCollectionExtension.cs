@@ -59,14 +59,12 @@ namespace TELVANEX.Server
 
         public static string GetApplication(this WebHeaderCollection messageHeaders)
         {
-            var result = messageHeaders.Get("Application");
-            return result;
+            return messageHeaders.Get("Application");
         }
 
         public static string GetDeviceId(this WebHeaderCollection messageHeaders)
         {
-            var result = messageHeaders.Get("DeviceId");
-            return result;
+            return messageHeaders.Get("DeviceId");
         }
     }
 }
