@@ -293,8 +293,8 @@ namespace TELVANEX.Server
                 if (!string.IsNullOrEmpty(SecurityToken))
                 {
                     // Read the access token expiration
-                    var jwtToken = new JsonWebTokenHandler();
-                    SecurityToken securityToken = jwtToken.ReadToken(SecurityToken);
+                    var tokenHandler = new JsonWebTokenHandler();
+                    SecurityToken securityToken = tokenHandler.ReadToken(SecurityToken);
 
                     // Make a 20 minute buffer on expiration
                     if (securityToken != null && securityToken.ValidTo < DateTime.UtcNow.AddMinutes(20))

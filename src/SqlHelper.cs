@@ -306,13 +306,12 @@ namespace TELVANEX.Server
                                                     if (!isTableSelected)
                                                     {
                                                         // We need to add the missing column sql query (select)
-                                                        var queryTableName = $"[{(string.IsNullOrEmpty(queryTable_Selected.Alias) ? queryTable_Selected.Name : queryTable_Selected.Alias )}].[{queryTableColumn.Name}]";
-                                                        var selectAddedColumn = queryTableName;
+                                                        var selectAddedColumn = $"[{(string.IsNullOrEmpty(queryTable_Selected.Alias) ? queryTable_Selected.Name : queryTable_Selected.Alias )}].[{queryTableColumn.Name}]";
                                                         if (hasQueryColumns)
                                                         {
                                                             sqlQuerySelect.Append(",");
                                                         }
-                                                        sqlQuerySelect.Append(queryTableName);
+                                                        sqlQuerySelect.Append(selectAddedColumn);
                                                         sqlQuerySelect.Append(" AS ");
                                                         sqlQuerySelect.Append("'");
                                                         sqlQuerySelect.Append(selectAddedColumn);
@@ -330,7 +329,7 @@ namespace TELVANEX.Server
                                                                     {
                                                                         partitionByColumnList.Add(queryTable_Selected.Name, new StringBuilder());
                                                                     }
-                                                                    partitionByColumnList[queryTable_Selected.Name].Append(queryTableName);
+                                                                    partitionByColumnList[queryTable_Selected.Name].Append(selectAddedColumn);
                                                                     partitionByColumnList[queryTable_Selected.Name].Append(",");
                                                                 }
                                                                 else
@@ -339,7 +338,7 @@ namespace TELVANEX.Server
                                                                     {
                                                                         partitionByColumnList.Add(queryTable_Selected.Alias, new StringBuilder());
                                                                     }
-                                                                    partitionByColumnList[queryTable_Selected.Alias].Append(queryTableName);
+                                                                    partitionByColumnList[queryTable_Selected.Alias].Append(selectAddedColumn);
                                                                     partitionByColumnList[queryTable_Selected.Alias].Append(",");
                                                                 }
 
@@ -375,18 +374,17 @@ namespace TELVANEX.Server
                                                                 if (!isInAddedTable)
                                                                 {
                                                                     var selectAddedColumn = sqlColumn.GetFullName();
-                                                                    var queryTableName = selectAddedColumn;
                                                                     if (hasQueryColumns)
                                                                     {
                                                                         sqlQuerySelect.Append(",");
                                                                     }
-                                                                    sqlQuerySelect.Append(queryTableName);
+                                                                    sqlQuerySelect.Append(selectAddedColumn);
                                                                     sqlQuerySelect.Append(" AS ");
                                                                     sqlQuerySelect.Append("'");
-                                                                    sqlQuerySelect.Append(queryTableName);
+                                                                    sqlQuerySelect.Append(selectAddedColumn);
                                                                     sqlQuerySelect.Append("'");
 
-                                                                    addedTableColumns[selectedTableName].Add(new KeyValuePair<string, SqlTableColumn>(queryTableName, sqlColumn));
+                                                                    addedTableColumns[selectedTableName].Add(new KeyValuePair<string, SqlTableColumn>(selectAddedColumn, sqlColumn));
 
                                                                     if (sqlDataSchemas.ContainsKey(queryTable_Selected.Name) && sqlDataSchemas[queryTable_Selected.Name].DataSchemaColumns.ContainsKey(sqlColumn.Name))
                                                                         if (sqlDataSchemas[queryTable_Selected.Name].DataSchemaColumns[sqlColumn.Name].IsSortableType())
@@ -397,7 +395,7 @@ namespace TELVANEX.Server
                                                                                 {
                                                                                     partitionByColumnList.Add(queryTable_Selected.Name, new StringBuilder());
                                                                                 }
-                                                                                partitionByColumnList[queryTable_Selected.Name].Append(queryTableName);
+                                                                                partitionByColumnList[queryTable_Selected.Name].Append(selectAddedColumn);
                                                                                 partitionByColumnList[queryTable_Selected.Name].Append(",");
                                                                             }
                                                                             else
@@ -406,7 +404,7 @@ namespace TELVANEX.Server
                                                                                 {
                                                                                     partitionByColumnList.Add(queryTable_Selected.Alias, new StringBuilder());
                                                                                 }
-                                                                                partitionByColumnList[queryTable_Selected.Alias].Append(queryTableName);
+                                                                                partitionByColumnList[queryTable_Selected.Alias].Append(selectAddedColumn);
                                                                                 partitionByColumnList[queryTable_Selected.Alias].Append(",");
                                                                             }
                                                                         }
@@ -1118,9 +1116,9 @@ namespace TELVANEX.Server
                 }
 
 
-                CriteriaOperator criteria2 = CriteriaOperator.Parse(parsedFilter);
+                CriteriaOperator criteria = CriteriaOperator.Parse(parsedFilter);
 
-                string sqlq = CriteriaToWhereClauseHelper.GetMsSqlWhere(criteria2);
+                string sqlq = CriteriaToWhereClauseHelper.GetMsSqlWhere(criteria);
                 string whereFilter = SqlRegexReplaceQuotedColumns(sqlq);
                 if (!string.IsNullOrEmpty(whereFilter))
                 {
@@ -1171,10 +1169,10 @@ namespace TELVANEX.Server
 
         private static string SqlRegexRemoveSqlFilterParms(string filterString, string parameterName)
         {
-            string pattern1 = @"(\[(\w*)\.(\w*)\] (<=|>=|<>|[=><]|(?i)In)? [\(]?\?(" + parameterName + @")[\)]?)";
+            string pattern = @"(\[(\w*)\.(\w*)\] (<=|>=|<>|[=><]|(?i)In)? [\(]?\?(" + parameterName + @")[\)]?)";
             string replacement = @"";
 
-            string result = Regex.Replace(filterString, pattern1, replacement);
+            string result = Regex.Replace(filterString, pattern, replacement);
 
             result = Regex.Replace(result, "^ (?i)and", replacement);
             result = Regex.Replace(result, "(?i)and $", replacement);

@@ -53,15 +53,15 @@ namespace TELVANEX.Server.Services
             {
                 // Selecting every column returns all printer properties, though only Name and
                 // Default are read.
-                var scope = @"SELECT * FROM Win32_Printer"; //NOTE: Can be filtered
-                using var searcher = new ManagementObjectSearcher(scope);
+                var query = @"SELECT * FROM Win32_Printer"; //NOTE: Can be filtered
+                using var searcher = new ManagementObjectSearcher(query);
 
                 using var results = searcher.Get();
 
                 foreach (ManagementObject printer in results)
                 {
                     var properties = printer.Properties.GetEnumerator();
-                    var namevalue = new PrinterInfo();
+                    var printerInfo = new PrinterInfo();
                     // The two flags allow the property loop to stop early once both Name and
                     // Default have been found, in either order.
                     var bname = false;
@@ -72,18 +72,18 @@ namespace TELVANEX.Server.Services
                         // a null PrinterName.
                         if (properties.Current.Name == "Name" && properties.Current.Value != null)
                         {
-                            namevalue.PrinterName = properties.Current.Value.ToString();
+                            printerInfo.PrinterName = properties.Current.Value.ToString();
                             bname = true;
                             if (bdefault) break;
                         }
                         else if (properties.Current.Name == "Default" && properties.Current.Value != null)
                         {
-                            namevalue.IsDefault = (bool)properties.Current.Value;
+                            printerInfo.IsDefault = (bool)properties.Current.Value;
                             bdefault = true;
                             if (bname) break;
                         }
                     }
-                    result.Printers.Add(namevalue);
+                    result.Printers.Add(printerInfo);
                     printer.Dispose();
                 }
             }
@@ -168,13 +168,13 @@ namespace TELVANEX.Server.Services
                         graphics.DrawString($"Version: {GatewayServer.APPLICATION_VERSION}", font, brush, new PointF(168, 510));
                     }
 
-                    using (var ms2 = new MemoryStream())
+                    using (var logoStream = new MemoryStream())
                     {
                         var logoImg = Resources.BrireRio_logo_blue;
-                        logoImg.Save(ms2, System.Drawing.Imaging.ImageFormat.Png);
+                        logoImg.Save(logoStream, System.Drawing.Imaging.ImageFormat.Png);
                         // The logo is converted to PNG bytes, because DrawImage here takes encoded
                         // image data.
-                        graphics.DrawImage(ms2.ToArray(), new PointF(20, 200));
+                        graphics.DrawImage(logoStream.ToArray(), new PointF(20, 200));
                     }
 
                     pdfProcessor.RenderNewPage(PdfPaperSize.Letter, graphics);
@@ -271,7 +271,7 @@ namespace TELVANEX.Server.Services
             {
                 if (printerConfig?.ScalePercent != null)
                 {
-                    scale = (float)printerConfig.ScalePercent.Value;
+                    scale = printerConfig.ScalePercent.Value;
                 }
                 if (scale > 0)
                 {
